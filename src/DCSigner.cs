@@ -107,7 +107,7 @@ namespace DCSigningActiveX
             {
                 ContentInfo contentInfo = new ContentInfo(Encoding.UTF8.GetBytes(Content));
 
-                SignedCms signedCms = new SignedCms(contentInfo, false);
+                SignedCms signedCms = new SignedCms(contentInfo, IsDetached);
 
                 byte[] signedBytes = System.Convert.FromBase64String(signedDataInText);
 
@@ -168,7 +168,7 @@ namespace DCSigningActiveX
 
             try
             {
-                string[] parts = subject.Split(',');
+                string[] parts = subject.Split(',').Select(a => a.Trim()).ToArray();
                 string fragment = string.Empty;
 
                 switch (propertyType)
