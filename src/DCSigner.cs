@@ -88,7 +88,7 @@ namespace DCSigningActiveX
 
                     if (ex.Message.IndexOf(msg_NoCertificateFound, StringComparison.InvariantCultureIgnoreCase) < 0)
                     {
-                        WriteLog(String.Format("DCSigner.Sign", ex.Message), EventLogEntryType.Error);
+                        WriteLog(String.Format("DCSigner.Sign: {0}", ex.Message), EventLogEntryType.Error);
                         throw new Exception(ex.Message);
                     }
 
@@ -282,6 +282,7 @@ namespace DCSigningActiveX
 
         public void WriteLog(string message, EventLogEntryType logType)
         {
+            EventLog.WriteEntry("DCSigningActiveX", message, logType);
         }
 
         private ObjectSafetyOptions m_options = ObjectSafetyOptions.INTERFACESAFE_FOR_UNTRUSTED_CALLER | ObjectSafetyOptions.INTERFACESAFE_FOR_UNTRUSTED_DATA;
