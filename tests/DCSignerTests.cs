@@ -14,13 +14,20 @@ namespace DCSigningActiveX.Tests
     public class DCSignerTests
     {
         static readonly string Home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        static readonly X509Certificate2 John = Import("john.pfx"), Jane = Import("jane.pfx");
+        static readonly X509Certificate2 John, Jane;
 
-        // The tests' own store and event log under a temporary folder: certmgr puts each certificate there with its private key.
-        static X509Certificate2 Import(string pfx)
+        // The tests' own store and event log under a temporary folder, set before the first store access.
+        static DCSignerTests()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Home, "log"));
+            John = Import("john.pfx");
+            Jane = Import("jane.pfx");
+        }
+
+        // certmgr puts the certificate into the tests' store with its private key.
+        static X509Certificate2 Import(string pfx)
+        {
             pfx = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, pfx);
             ProcessStartInfo start = new ProcessStartInfo("certmgr", "-add -c -p test My " + pfx) { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process certmgr = Process.Start(start))
