@@ -115,6 +115,9 @@ namespace DCSigningActiveX
 
                 // Verify signature.
                 signedCms.CheckSignature(true);
+
+                // The signed content must be Content.
+                _retVal = signedCms.ContentInfo.Content.SequenceEqual(contentInfo.Content);
             }
 
             catch (Exception)

@@ -69,11 +69,13 @@ namespace DCSigningActiveX.Tests
             Assert.False(signer.Verify("not base64!"));
         }
 
-        [Fact]
-        public void VerifyChecksADetachedSignatureAgainstContent()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void VerifyChecksTheSignatureAgainstContent(bool detached)
         {
             DCSigner signer = Holding("", John);
-            signer.IsDetached = true;
+            signer.IsDetached = detached;
             string signature = signer.Sign();
             Assert.True(signer.Verify(signature));
             signer.Content = "other text";
