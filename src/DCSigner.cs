@@ -157,8 +157,8 @@ namespace DCSigningActiveX
                 }
                 else
                 {
-                    new Exception(ex.Message);
                     WriteLog(ex.Message, EventLogEntryType.Error);
+                    throw new Exception(ex.Message);
                 }
             }
 

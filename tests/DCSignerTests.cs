@@ -141,10 +141,10 @@ namespace DCSigningActiveX.Tests
         }
 
         [Fact]
-        public void NoCertificateGivesAnEmptySignatureAndNoInfo()
+        public void NoCertificateGivesAnEmptySignatureAndAGetInfoFailure()
         {
             Assert.Equal("", Holding("").Sign());
-            Assert.Null(Holding("").GetInfo());
+            Assert.Equal("No Certificate Found", Assert.Throws<Exception>(() => Holding("").GetInfo()).Message);
         }
     }
 }
