@@ -114,7 +114,7 @@ namespace DCSigningActiveX
                 signedCms.Decode(signedBytes);
 
                 // Verify signature.
-                signedCms.CheckSignature(true);
+                signedCms.CheckSignature(false);
 
                 // The signed content must be Content.
                 _retVal = signedCms.ContentInfo.Content.SequenceEqual(contentInfo.Content);

@@ -23,6 +23,12 @@ namespace DCSigningActiveX.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Home, "log"));
             John = Import("john.pfx");
             Jane = Import("jane.pfx");
+
+            // John's certificate is trusted; Jane's is not.
+            X509Store root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            root.Open(OpenFlags.ReadWrite);
+            root.Add(John);
+            root.Close();
         }
 
         // certmgr puts the certificate into the tests' store with its private key.
@@ -60,13 +66,16 @@ namespace DCSigningActiveX.Tests
         }
 
         [Fact]
-        public void VerifyRejectsACorruptedOrNonBase64Signature()
+        public void VerifyRejectsACorruptedUntrustedOrNonBase64Signature()
         {
             DCSigner signer = Holding("", John);
             byte[] signed = Convert.FromBase64String(signer.Sign());
             signed[signed.Length - 10] ^= 1;
             Assert.False(signer.Verify(Convert.ToBase64String(signed)));
             Assert.False(signer.Verify("not base64!"));
+
+            DCSigner untrusted = Holding("", Jane);
+            Assert.False(untrusted.Verify(untrusted.Sign()));
         }
 
         [Theory]
