@@ -220,6 +220,7 @@ namespace DCSigningActiveX
             userCaStore.Open(OpenFlags.ReadOnly);
 
             X509Certificate2Collection selectedCerts = userCaStore.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+            userCaStore.Close();
 
 
             X509Certificate2Collection filteredCollection = new X509Certificate2Collection();
