@@ -24,14 +24,11 @@ namespace DCSigningActiveX.Example
                 Console.WriteLine("Verify: {0}", signer.Verify(signature));
 
                 CertificateInfo info = signer.GetInfo();
-                if (info != null)
-                {
-                    Console.WriteLine("Serial number: {0}", info.SerialNo);
-                    Console.WriteLine("Company: {0}", info.CompanyName);
-                    Console.WriteLine("Name: {0}", info.CustomerName);
-                    Console.WriteLine("Email: {0}", info.Email);
-                    Console.WriteLine("Expiry: {0}", info.Expiry);
-                }
+                Console.WriteLine("Serial number: {0}", info.SerialNo);
+                Console.WriteLine("Company: {0}", info.CompanyName);
+                Console.WriteLine("Name: {0}", info.CustomerName);
+                Console.WriteLine("Email: {0}", info.Email);
+                Console.WriteLine("Expiry: {0}", info.Expiry);
             }
             catch (Exception ex)
             {
